@@ -1,0 +1,3 @@
+namespace IntelWatcher;
+
+public readonly record struct PilotLink(string Name, long Id);

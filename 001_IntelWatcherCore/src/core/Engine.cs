@@ -1,0 +1,5 @@
+namespace IntelWatcher;
+
+public enum NodeKind { Quiet, Hostile, Spike, Clear }
+
+public enum MarkKind { Hostile, Spike, Clear }
