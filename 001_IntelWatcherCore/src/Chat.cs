@@ -346,7 +346,7 @@ public static partial class Chat
     [GeneratedRegex(@"no one\s+(ind|col|unknown)", RegexOptions.IgnoreCase)]
     private static partial Regex NoOnePattern();
 
-    [GeneratedRegex(@"\bspike(?:ing)?\b", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\bspik(?:e|ing)\b", RegexOptions.IgnoreCase)]
     private static partial Regex SpikePattern();
 
     [GeneratedRegex(@"^(\S+)\s+cl$", RegexOptions.IgnoreCase)]

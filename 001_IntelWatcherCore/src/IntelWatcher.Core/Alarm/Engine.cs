@@ -37,7 +37,7 @@ public static class Engine
                 : new Outcome(marks.Select(mark => mark.System.Equals(hit.System, StringComparison.OrdinalIgnoreCase) ? mark with { Count = hit.Count, Line = hit.Line, Pilots = hit.Pilots is { Count: > 0 } ? hit.Pilots : mark.Pilots } : mark).ToList(), null);
         }
 
-        var mark = new Mark(hit.System, hit.Spike ? MarkKind.Spike : MarkKind.Contact, hit.Line, hit.Count, hit.Jumps, hit.Jumps, drawn, false, Loudness(watcher, hit.Jumps, hit.Spike), now + LingerMs(watcher, hit.Jumps, hit.Spike), hit.Pilots ?? []);
+        var mark = new Mark(hit.System, hit.Spike ? MarkKind.Spike : MarkKind.Hostile, hit.Line, hit.Count, hit.Jumps, hit.Jumps, drawn, false, Loudness(watcher, hit.Jumps, hit.Spike), now + LingerMs(watcher, hit.Jumps, hit.Spike), hit.Pilots ?? []);
 
         var kept = marks.Where(item => !item.System.Equals(hit.System, StringComparison.OrdinalIgnoreCase)).ToList();
         if (!drawn)
