@@ -252,7 +252,7 @@ public sealed class Watch
             {
                 if (batch.Error != null) SetSystem(slot, null, null, now, ref replaced);
             }
-            else if (!hit.Listener.Equals(wanted, StringComparison.OrdinalIgnoreCase))
+            else if (!wanted.Equals(hit.Listener, StringComparison.OrdinalIgnoreCase))
             {
                 SetSystem(slot, null, null, now, ref replaced);
                 SlotAt(slot).Warn = "No Local file for that name";
