@@ -40,9 +40,7 @@ public sealed class ConfigWindow : Window
         _folder.TextChanged += (_, _) =>
         {
             Settings.Folder = _folder.Text;
-            Offer();
-            _app.ArmLogs();
-            _app.Touch();
+            Rearm();
         };
         var browse = Ui.Button("Browse");
         browse.Click += (_, _) =>
@@ -55,9 +53,7 @@ public sealed class ConfigWindow : Window
         _channels.TextChanged += (_, _) =>
         {
             Settings.Channels = _channels.Text;
-            Offer();
-            _app.ArmLogs();
-            _app.Touch();
+            Rearm();
         };
         var folder = new DockPanel();
         DockPanel.SetDock(browse, Dock.Right);
@@ -195,6 +191,14 @@ public sealed class ConfigWindow : Window
             add.Click += (_, _) => _channels.Text = string.Join(", ", Settings.ChannelList().Append(channel));
             _offers.Children.Add(add);
         }
+    }
+
+    /// <summary>Another folder or watch list: the logs are read afresh and the settings saved.</summary>
+    private void Rearm()
+    {
+        Offer();
+        _app.ArmLogs();
+        _app.Touch();
     }
 
     private void Theme(string theme)
