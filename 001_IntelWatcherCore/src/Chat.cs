@@ -334,10 +334,10 @@ public static partial class Chat
     [GeneratedRegex(@"https?:|zkillboard|\bkillmail\b", RegexOptions.IgnoreCase)]
     private static partial Regex LinkPattern();
 
-    [GeneratedRegex(@"^\+\s*(\d+)$")]
+    [GeneratedRegex(@"^\+\s*(\d{1,9})$")]
     private static partial Regex PlusOnlyPattern();
 
-    [GeneratedRegex(@"\+\s*(\d+)")]
+    [GeneratedRegex(@"\+\s*(\d{1,9})(?!\d)")]
     private static partial Regex PlusPattern();
 
     [GeneratedRegex(@"\bjumped to\s+(\S+)", RegexOptions.IgnoreCase)]

@@ -14,6 +14,7 @@ public class ChatTests
         Assert.Equal(new IntelAction.Contact("HF3-TQ", 2, "HF3-TQ Red Pilot"), Say("HF3-TQ Red Pilot"));
         Assert.Equal(new IntelAction.Contact("HF3-TQ", 1, "HF3-TQ"), Say("HF3-TQ"));
         Assert.Equal(new IntelAction.Spike("HF3-TQ", 3, "HF3-TQ Red +3"), Say("HF3-TQ Red +3"));
+        Assert.Equal(new IntelAction.Contact("HF3-TQ", 2, "HF3-TQ Titan +5000000000"), Say("HF3-TQ Titan +5000000000")); // no headcount
     }
 
     [Fact]
@@ -45,6 +46,7 @@ public class ChatTests
         Assert.Equal(new IntelAction.Plus(2, "+2"), Say("+2", bob, 1000 + Chat.PlusWindowMs));
         Assert.IsType<IntelAction.Ignore>(Say("+3", bob, 1001 + 2 * Chat.PlusWindowMs));
         Assert.IsType<IntelAction.Ignore>(Say("+2"));
+        Assert.IsType<IntelAction.Ignore>(Say("+5000000000", bob, 1000));
 
         Say("HF3-TQ clr", bob, 5000);
         Assert.IsType<IntelAction.Ignore>(Say("+2", bob, 5000));

@@ -17,6 +17,7 @@ public class JobTests
     public void EachCharacterIsPlacedByItsOwnLocalLog()
     {
         using var logs = Placed();
+        logs.Watch.Settings.Two.Name = "Bravo "; // pasted with a trailing space
         var later = logs.Write("Local", "Bravo", "20261210_130000", Arrive + "E9K-TW");
         logs.Tick();
         Assert.Equal(("1ZBD-EU", "E9K-TW"), (logs.Watch.One.System, logs.Watch.Two.System));

@@ -66,6 +66,14 @@ public class WatchTests
         watch.Settings.One.Radius = 1;
         watch.Relocate(0, Now);
         Assert.Empty(watch.One.Marks);
+
+        watch.Heard.Clear(); // what the app has played
+        watch.Settings.One.Radius = 3;
+        watch.Ingest("Bob", "UYR-ZS neut", Now);
+        watch.Settings.One.Radius = 5;
+        watch.Relocate(0, Now);
+        watch.Apply(new LogBatch { Locals = { new LocalHit("Alpha", "1ZBD-EU", "a.txt", true), new LocalHit("Bravo", "MIR-S1", "b.txt", true) } }, Now);
+        Assert.Equal([(0, 0.7, false)], watch.Heard); // the next poll still sounds it
     }
 
     [Fact]

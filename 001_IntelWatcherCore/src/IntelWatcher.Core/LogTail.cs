@@ -122,7 +122,7 @@ public sealed class LogTail
         foreach (string stem in stems) _watchedStems.Add(stem);
 
         // Local is per listener, per session: the freshest log that names the listener wins.
-        var names = listeners.Where(name => !string.IsNullOrWhiteSpace(name)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var names = listeners.Where(name => !string.IsNullOrWhiteSpace(name)).Select(name => name.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         foreach (string listener in names)
         {
             string? newest = null;

@@ -223,7 +223,6 @@ public sealed class Watch
         LogCount = batch.FileCount;
         IntelFiles = batch.ActiveIntelFiles.Select(file => System.IO.Path.GetFileName(file) ?? file).ToList();
         ChannelNames = batch.ChannelNames.ToList();
-        Heard.Clear();
 
         var replaced = false;
         foreach (var (file, history) in batch.ReplacedHistories)

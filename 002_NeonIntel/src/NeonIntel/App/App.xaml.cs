@@ -301,6 +301,7 @@ public partial class App : Application
                 _audio?.Play(settings_, volume, spike);
                 if (settings_.Top == "ping") Maps[index]?.Ping();
             }
+            Watch.Heard.Clear();   // played; a beep noted between ticks (a radius change) waits for this one
 
             int? flash = Watch.Flash;
             if (flash is { } flashIndex)
