@@ -7,9 +7,13 @@ public class WatchTests
     static Watch Placed()
     {
         var watch = new Watch(new AppSettings { One = { Name = "Alpha" }, Two = { Name = "Bravo" } });
-        watch.Apply(new LogBatch { Locals = { new LocalHit("Alpha", "1ZBD-EU", "a.txt", true), new LocalHit("Bravo", "MIR-S1", "b.txt", true) } }, Now);
+        watch.Apply(BothPlaced(), Now);
         return watch;
     }
+
+    /// <summary>A poll that finds Alpha in 1ZBD-EU and Bravo in MIR-S1.</summary>
+    static LogBatch BothPlaced() =>
+        new() { Locals = { new LocalHit("Alpha", "1ZBD-EU", "a.txt", true), new LocalHit("Bravo", "MIR-S1", "b.txt", true) } };
 
     [Fact]
     public void PausedOrMutedCharactersStayQuiet()
@@ -72,7 +76,7 @@ public class WatchTests
         watch.Ingest("Bob", "UYR-ZS neut", Now);
         watch.Settings.One.Radius = 5;
         watch.Relocate(0, Now);
-        watch.Apply(new LogBatch { Locals = { new LocalHit("Alpha", "1ZBD-EU", "a.txt", true), new LocalHit("Bravo", "MIR-S1", "b.txt", true) } }, Now);
+        watch.Apply(BothPlaced(), Now);
         Assert.Equal([(0, 0.7, false)], watch.Heard); // the next poll still sounds it
     }
 
