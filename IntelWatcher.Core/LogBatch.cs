@@ -11,7 +11,7 @@ public sealed class LogBatch
 {
     public List<string> ChannelNames { get; } = [];
     public List<string> ActiveIntelFiles { get; } = [];
-    public List<(string Channel, List<Chat.Line> Lines)> ReplacedHistories { get; } = [];
+    public List<(string File, List<Chat.Line> Lines)> ReplacedHistories { get; } = [];
     public List<Chat.Line> Live { get; } = [];
     public List<string> LiveFiles { get; } = [];
     public List<LocalHit> Locals { get; } = [];

@@ -131,8 +131,8 @@ public sealed class LogTail
             {
                 if (Path.GetFileName(file).StartsWith("Local_", StringComparison.OrdinalIgnoreCase))
                 {
-                    var (_, header) = Header(file);
-                    if (header is not null && header.Equals(listener, StringComparison.OrdinalIgnoreCase))
+                    var (_, writer) = Header(file);
+                    if (writer is not null && writer.Equals(listener, StringComparison.OrdinalIgnoreCase))
                     {
                         long session = SessionKey(file);
                         if (session >= newestKey) { newest = file; newestKey = session; }

@@ -7,4 +7,4 @@ namespace IntelWatcher;
 public sealed record MapNode(string Name, int Jumps, NodeKind Kind, string Line, IReadOnlyList<PilotLink>? Pilots = null);
 
 /// <summary>The map: where the pilot is, the route row by row, and each gate's two ends.</summary>
-public sealed record MapModel(string Home, IReadOnlyList<IReadOnlyList<MapNode>> Rows, IReadOnlyList<(string To, string FromBody)> Gates);
+public sealed record MapModel(string Home, IReadOnlyList<IReadOnlyList<MapNode>> Rows, IReadOnlyList<(string To, string From)> Gates);

@@ -225,24 +225,24 @@ public partial class App : Application
             {
                 var character = Watch.Settings.Character(index);
                 string? home = Watch.SlotAt(index).System;
-                IEnumerable<int> reads =
+                IEnumerable<int> distances =
                     new[] { 0, Math.Max(0, (int)Math.Round(character.Radius / 2.0)), character.Radius };
-                foreach (int score in reads.Distinct())
+                foreach (int jumps in distances.Distinct())
                 {
-                    // Stop between reads rather than mark a system after the reader has gone.
+                    // Stop between tones rather than mark a system after the watch has paused.
                     if (!Watch.Running) return;
-                    var jumps = home is null ? null : Stargate.JumpsFrom(home, Math.Max(8, character.Radius));
-                    string? system = home is null || jumps is null
-                        ? null : MapLayout.SystemAt(jumps, home, score);
-                    string note = score == 0
+                    var distance = home is null ? null : Stargate.JumpsFrom(home, Math.Max(8, character.Radius));
+                    string? system = home is null || distance is null
+                        ? null : MapLayout.SystemAt(distance, home, jumps);
+                    string note = jumps == 0
                         ? $"{system ?? "home"} 3 Lokis, 2 Huginns, 1 Scimitar and 4 Sabres on the gate. " +
                           "A Falcon and a Loki are holding cloak. They aggressed a Mackinaw and more are " +
                           "landing. Do not jump in."
                         : (system ?? "edge") + " hostile";
                     long testAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                    var mark = system is null ? null : Watch.PlaceTest(index, system, score, note, testAt);
+                    var mark = system is null ? null : Watch.PlaceTest(index, system, jumps, note, testAt);
                     if (system is not null) planted.Add((index, system));
-                    _audio.Play(character, mark?.Volume ?? Engine.Loudness(character.ToWatcher(), score, false), false);
+                    _audio.Play(character, mark?.Volume ?? Engine.Loudness(character.ToWatcher(), jumps, false), false);
                     Notify();
                     await Task.Delay(2200);
                     Watch.ClearFlash();
@@ -289,17 +289,17 @@ public partial class App : Application
             {
                 // The systems are read here, on the window's thread, and handed over.
                 string homeOne = Watch.One.System, homeTwo = Watch.Two.System;
-                var ups = await Task.Run(() => Watch.Replay(replay, homeOne, homeTwo));
-                Watch.InstallReplay(replay, ups.Item1, ups.Item2, batch, now);
+                var speakers = await Task.Run(() => Watch.Replay(replay, homeOne, homeTwo));
+                Watch.InstallReplay(replay, speakers.One, speakers.Two, batch, now);
             }
 
             Watch.Expire(now);
 
             foreach (var (index, volume, spike) in Watch.Heard.ToList())
             {
-                var settings_ = Watch.Settings.Character(index);
-                _audio?.Play(settings_, volume, spike);
-                if (settings_.Top == "ping") Maps[index]?.Ping();
+                var character = Watch.Settings.Character(index);
+                _audio?.Play(character, volume, spike);
+                if (character.Top == "ping") Maps[index]?.Ping();
             }
             Watch.Heard.Clear();   // played; a beep noted between ticks (a radius change) waits for this one
 

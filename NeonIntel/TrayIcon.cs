@@ -15,7 +15,7 @@ public sealed class TrayIcon : IDisposable
         {
             Text = "Neon Intel",
             Visible = true,
-            Icon = Ring()
+            Icon = LoadIcon()
         };
         _icon.DoubleClick += (_, _) => app.ShowConfig();
 
@@ -43,7 +43,7 @@ public sealed class TrayIcon : IDisposable
     /// <summary>
     /// The tray icon from the app's resources, or a drawn ring when it is missing.
     /// </summary>
-    static System.Drawing.Icon Ring()
+    static System.Drawing.Icon LoadIcon()
     {
         var res = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Assets/Tray.ico"));
         if (res?.Stream is { } stream)
