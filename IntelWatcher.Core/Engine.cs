@@ -149,7 +149,7 @@ public static class Engine
             return near;
         }
         var position = Math.Min(1d, jumps / (double)watcher.Radius);
-        return (long)(near + ((double)edge - near) * position);
+        return (long)(near + (edge - near) * position);
     }
 
     static bool Keep(int jumps, Watcher watcher, bool spike)

@@ -247,7 +247,7 @@ public sealed class LogTail
     /// <summary>The parseable lines of a piece of log: EVE's one-line header and the blank left after the last newline both parse to nothing.</summary>
     private static List<Chat.Line> Lines(string text)
     {
-        var lines = new List<Chat.Line>();                           // EVE's one-line header and the blank left after the last newline both parse to nothing
+        var lines = new List<Chat.Line>();
         foreach (string raw in text.Split('\n'))
         {
             if (Chat.ParseLine(raw) is { Body.Length: > 0 } line) lines.Add(line);

@@ -95,9 +95,8 @@ public static class MapLayout
             return home;
         }
 
-        foreach (var pair in distance)
+        foreach ((string system, int ringJumps) in distance)
         {
-            (string system, int ringJumps) = pair;
             if (ringJumps == jumps)
             {
                 return system;
@@ -106,9 +105,8 @@ public static class MapLayout
 
         string near = home;
         int nearJumps = 0;
-        foreach (var pair in distance)
+        foreach ((string system, int ringJumps) in distance)
         {
-            (string system, int ringJumps) = pair;
             if (ringJumps <= jumps && ringJumps >= nearJumps)
             {
                 near = system;

@@ -82,8 +82,7 @@ public static class Stargate
         if (folded.Length >= 4 && Buried.TryGetValue(folded, out var inside)) return inside;
         if (token.Contains('-'))
         {
-            var length = folded.Length;
-            if (length is >= 2 and <= 3 && Short.TryGetValue(folded, out var shortMatch)) return shortMatch;
+            if (folded.Length is >= 2 and <= 3 && Short.TryGetValue(folded, out var shortMatch)) return shortMatch;
         }
         return [];
     }
@@ -306,7 +305,7 @@ public sealed class Watch
         }
     }
 
-    /// One line heard in local, by whoever sent it.
+    /// One intel line, by whoever sent it.
     public void Ingest(string speakerName, string body, long now)
     {
         if (!Running || body == _lastBody) return;
