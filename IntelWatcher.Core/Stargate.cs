@@ -182,7 +182,7 @@ public sealed class Slot
     readonly Dictionary<string, Speaker> _speakers = new(StringComparer.Ordinal);
 }
 
-/// Watch state and every rule applied to it: what was heard, which folders are following, the
+/// Watch state and every rule applied to it: what was heard, which files are followed, the
 /// system under each character and the marks planted on the two maps.
 public sealed class Watch
 {
